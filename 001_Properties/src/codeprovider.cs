@@ -1,0 +1,7 @@
+namespace RamCompiler.UI
+{
+    static class CodeProvider
+    {
+        public static string Code = "";
+    }
+}

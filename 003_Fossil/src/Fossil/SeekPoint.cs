@@ -1,0 +1,11 @@
+using System.Reflection.Emit;
+
+namespace Fossil
+{
+    public sealed class SeekPoint : IFossilInstruction
+    {
+        public SeekPoint()
+        {
+        }
+    }
+}
