@@ -35,15 +35,15 @@ namespace RamCompiler.UI
         {
             switch (stat.StatementType)
             {
-                case StatementType.HaltStatement:
+                case StatementType.Halt:
                     return CreateHaltStatement(stat as HaltStatement);
-                case StatementType.JumpStatement:
+                case StatementType.Jump:
                     return CreateJumpStatement(stat as JumpStatement);
-                case StatementType.LabelMark:
+                case StatementType.Label:
                     return CreateLabelStatement(stat as LabelStatement);
-                case StatementType.ReportStatement:
+                case StatementType.Report:
                     return CreateReportStatement(stat as ReportStatement);
-                case StatementType.SimpleStatement:
+                case StatementType.Simple:
                     return CreateSimpleStatement(stat as SimpleStatement);
                 default:
                     throw new InvalidOperationException();

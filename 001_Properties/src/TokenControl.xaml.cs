@@ -62,7 +62,7 @@ namespace RamCompiler.UI
             {
                 switch (token.TokenType)
                 {
-                    case TokenType.Separator:
+                    case TokenType.EndStatement:
                         {
                             if (paragraph.Inlines.Count == 0)
                                 document.Blocks.Add(paragraph);
@@ -71,7 +71,7 @@ namespace RamCompiler.UI
                             paragraph.Margin = new Thickness(0);
                         }
                         break;
-                    case TokenType.Unexpected:
+                    case TokenType.EndInput:
                         {
                             if (paragraph.Inlines.Count != 0)
                             {
@@ -104,23 +104,23 @@ namespace RamCompiler.UI
             switch (token.TokenType)
             {
                 case TokenType.Add:
-                case TokenType.Div:
-                case TokenType.DoubleArrow:
-                case TokenType.Gt:
-                case TokenType.Gte:
+                case TokenType.Divide:
+                case TokenType.Write:
+                case TokenType.Load:
+                case TokenType.Store:
                 case TokenType.Halt:
                 case TokenType.Jump:
-                case TokenType.Lt:
-                case TokenType.Lte:
+                case TokenType.JumpZero:
+                case TokenType.JumpGreaterZero:
                 case TokenType.Multiply:
                 case TokenType.Read:
-                case TokenType.Report:
+                case TokenType.ReportStatus:
                 case TokenType.Subtract:
                     tokenRun.Text = token.TokenType.ToString();
                     tokenRun.Foreground = Blue;
                     break;
-                case TokenType.LParen:
-                case TokenType.RParen:
+                case TokenType.ImmediateMode:
+                case TokenType.IndirectMode:
                     tokenRun.Text = token.TokenType.ToString();
                     tokenRun.Foreground = Red;
                     break;
@@ -132,9 +132,9 @@ namespace RamCompiler.UI
                     tokenRun.Text = token.TokenType.ToString() + " " + (token as IdentifierToken).Name;
                     tokenRun.Foreground = Green;
                     break;
-                case TokenType.Statement:
-                case TokenType.Separator:
-                case TokenType.Unexpected:
+                case TokenType.NextLabel:
+                case TokenType.EndStatement:
+                case TokenType.EndInput:
                     tokenRun.Foreground = White;
                     tokenRun.Text = token.TokenType.ToString();
                     break;
