@@ -227,6 +227,7 @@ namespace RamCompiler.Tokenizer
 
 			EmitOperation(operationName);
 
+			RemoveWhitespace();
 			c = Reader.Peek();
 			if (c == '*')
 			{
