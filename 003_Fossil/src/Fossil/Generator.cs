@@ -833,7 +833,7 @@ namespace Fossil
                     if (c.Code == OpCodes.Nop)
                         continue;                   
 
-                    if (c.EmitType == EmitType.Label && i + 1 < code.Count && code[i + 1].GetType() == tl)
+                    if ((c.Code == OpCodes.Br || c.Code == OpCodes.Br_S) && i + 1 < code.Count && code[i + 1].GetType() == tl)
                     {
                         FossilMarkLabel l = (FossilMarkLabel)code[i + 1];
                         
