@@ -2,7 +2,10 @@ namespace RamCompiler.Tests
 {
 	using System;
 	using System.Numerics;
+	using System.Reflection;
+	using System.Reflection.Emit;
 
+	using Fossil;
 	using Xunit;
 
 	public class ILCompilerTests
@@ -69,6 +72,46 @@ namespace RamCompiler.Tests
 			var code = "READ 1\nLOAD 1\nJGZ positive\nWRITE=0\nJUMP end\nWRITE=99\npositive:\nshow:\nWRITE 1\nend: HALT\nWRITE=98";
 
 			Assert.Equal(new BigInteger[] { written }, TestProgram.Run(code, input));
+		}
+
+		[Fact]
+		public void LoadsAndStoresALocalPastIndex255WithATwoByteIndex()
+		{
+			var type = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("Locals"), AssemblyBuilderAccess.Run)
+				.DefineDynamicModule("Locals").DefineType("Locals");
+			var generator = new Generator(type.DefineMethod("Run", MethodAttributes.Public | MethodAttributes.Static, typeof(int), Type.EmptyTypes).GetILGenerator());
+			for (int i = 0; i < 300; i += 1)
+			{
+				generator.DeclareLocal(typeof(int));
+			}
+			generator.LoadConstant(42);
+			generator.StoreLocal(299);
+			generator.LoadLocal(299);
+			generator.Return();
+			generator.Generate();
+			var method = type.CreateType().GetMethod("Run");
+
+			Assert.Equal(new byte[] { 0x1F, 42, 0xFE, 0x0E, 0x2B, 0x01, 0xFE, 0x0C, 0x2B, 0x01, 0x2A }, method.GetMethodBody().GetILAsByteArray());
+			Assert.Equal(42, method.Invoke(null, null));
+		}
+
+		[Fact]
+		public void CastsThroughAnImplicitOperatorOnEitherType()
+		{
+			Assert.Equal(7m, Cast<int, decimal>(7));
+			Assert.Equal(3, Cast<Memory<int>, ReadOnlyMemory<int>>(new int[3]).Length);
+		}
+
+		private static TTo Cast<TFrom, TTo>(TFrom value)
+		{
+			var method = new DynamicMethod("Cast", typeof(TTo), new[] { typeof(TFrom) });
+			var generator = new Generator(method.GetILGenerator());
+			generator.LoadArgument(0);
+			generator.Cast(typeof(TFrom), typeof(TTo));
+			generator.Return();
+			generator.Generate();
+
+			return ((Func<TFrom, TTo>)method.CreateDelegate(typeof(Func<TFrom, TTo>)))(value);
 		}
 	}
 }

@@ -406,7 +406,7 @@ namespace Fossil
                         if (x.ReturnType != toType)
                             return false;
 
-                        if (x.Name != "op_Explicit")
+                        if (x.Name != "op_Explicit" && x.Name != "op_Implicit")
                             return false;
 
                         var parameters = x.GetParameters();
@@ -433,7 +433,7 @@ namespace Fossil
                         if (x.ReturnType != toType)
                             return false;
 
-                        if (x.Name != "op_Explicit")
+                        if (x.Name != "op_Explicit" && x.Name != "op_Implicit")
                             return false;
 
                         var parameters = x.GetParameters();
@@ -907,7 +907,7 @@ namespace Fossil
                             generator.Emit(c2.Code, (float)((ulong)c2.Argument));
                             continue;
                         case EmitType.UShort:
-                            generator.Emit(c2.Code, (int)((ushort)c2.Argument));
+                            generator.Emit(c2.Code, (short)((ushort)c2.Argument));
                             continue;
                         case EmitType.Void:
                             generator.Emit(c2.Code);
