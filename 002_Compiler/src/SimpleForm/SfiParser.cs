@@ -78,6 +78,8 @@ namespace RamCompiler.SimpleForm
 				case TokenType.EndStatement:
 					Index += 1;
 					break;
+				default:
+					throw new InvalidOperationException();
 			}
 
 			if (main == null)
