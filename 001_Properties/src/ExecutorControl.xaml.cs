@@ -36,7 +36,21 @@ namespace RamCompiler.UI
                 var compiler = new Compiler.ILCompiler(statements);
                 var action = compiler.Compile();
                 var thread = new Action(() => action(new InternalProgram(this)));
-                thread.BeginInvoke(null, null);
+                thread.BeginInvoke(result =>
+                {
+                    try
+                    {
+                        thread.EndInvoke(result);
+                    }
+                    catch (Exception ex)
+                    {
+                        Dispatcher.Invoke(() =>
+                        {
+                            Output.Text += ex.Message;
+                            Output.Foreground = Red;
+                        });
+                    }
+                }, null);
             }
             catch (Exception ex)
             {
