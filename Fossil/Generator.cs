@@ -156,7 +156,7 @@ namespace Fossil
         /// <param name="index">index of local</param>
         public void LoadLocal(int index)
         {
-            if ((index < 0) || (index > 65535))
+            if ((index < 0) || (index > ushort.MaxValue))
                 throw new InvalidOperationException();
 
             if (index == 0)
@@ -176,38 +176,38 @@ namespace Fossil
         /// <summary>
         /// Loads a constant to the stack
         /// </summary>
-        /// <param name="konst">constant value</param>
-        public void LoadConstant(int konst)
+        /// <param name="constant">constant value</param>
+        public void LoadConstant(int constant)
         {
-            if (konst == -1)
+            if (constant == -1)
                 EmitInternal(OpCodes.Ldc_I4_M1);
-            else if (konst == 0)
+            else if (constant == 0)
                 EmitInternal(OpCodes.Ldc_I4_0);
-            else if (konst == 1)
+            else if (constant == 1)
                 EmitInternal(OpCodes.Ldc_I4_1);
-            else if (konst == 2)
+            else if (constant == 2)
                 EmitInternal(OpCodes.Ldc_I4_2);
-            else if (konst == 3)
+            else if (constant == 3)
                 EmitInternal(OpCodes.Ldc_I4_3);
-            else if (konst == 4)
+            else if (constant == 4)
                 EmitInternal(OpCodes.Ldc_I4_4);
-            else if (konst == 5)
+            else if (constant == 5)
                 EmitInternal(OpCodes.Ldc_I4_5);
-            else if (konst == 6)
+            else if (constant == 6)
                 EmitInternal(OpCodes.Ldc_I4_6);
-            else if (konst == 7)
+            else if (constant == 7)
                 EmitInternal(OpCodes.Ldc_I4_7);
-            else if (konst == 8)
+            else if (constant == 8)
                 EmitInternal(OpCodes.Ldc_I4_8);
-            else if (konst < 128 && konst >= -128)
-                EmitInternal(OpCodes.Ldc_I4_S, (sbyte)konst);
+            else if (constant < 128 && constant >= -128)
+                EmitInternal(OpCodes.Ldc_I4_S, (sbyte)constant);
             else
-                EmitInternal(OpCodes.Ldc_I4, konst);
+                EmitInternal(OpCodes.Ldc_I4, constant);
         }
 
-        public void LoadConstant(String konst)
+        public void LoadConstant(String constant)
         {
-            EmitInternal(OpCodes.Ldstr, konst);
+            EmitInternal(OpCodes.Ldstr, constant);
         }
        
         /// <summary>
@@ -216,7 +216,7 @@ namespace Fossil
         /// <param name="index">index of the argument</param>
         public void LoadArgument(int index)
         {
-            if ((index < 0) || (index > 65535))
+            if ((index < 0) || (index > ushort.MaxValue))
                 throw new InvalidOperationException();
 
             if (index == 0)
@@ -319,7 +319,7 @@ namespace Fossil
         /// <param name="index">destination index</param>
         public void StoreLocal(int index)
         {
-            if ((index < 0) || (index > 65535))
+            if ((index < 0) || (index > ushort.MaxValue))
                 throw new InvalidOperationException();
 
             if (index == 0)
@@ -686,7 +686,7 @@ namespace Fossil
             bool changed = false;
 
             // Execute first pass, which eliminates seek points
-            prev = Generate_SinglePassRemoveSkipPoints(instructions);
+            prev = Generate_SinglePassRemoveSeekPoints(instructions);
 
             do
             {
@@ -716,7 +716,7 @@ namespace Fossil
             Generate_Emit(prev);
         }
 
-        private List<IFossilInstruction> Generate_SinglePassRemoveSkipPoints(List<IFossilInstruction> code)
+        private List<IFossilInstruction> Generate_SinglePassRemoveSeekPoints(List<IFossilInstruction> code)
         {
             List<IFossilInstruction> result = new List<IFossilInstruction>();
 
@@ -762,8 +762,8 @@ namespace Fossil
         {
             List<IFossilInstruction> result = new List<IFossilInstruction>();
             Dictionary<Label, Label> aliases = new Dictionary<Label, Label>();
-            List<Label> ali = new List<Label>();
-            bool cheat = true;
+            List<Label> aliased = new List<Label>();
+            bool changed = true;
 
             var tl = typeof(FossilMarkLabel);
             var tc = typeof(FossilEmit);
@@ -776,7 +776,7 @@ namespace Fossil
                     Label a = ((FossilMarkLabel)code[i + 1]).Label;
 
                     aliases.Add(b, a);              
-                    ali.Add(b);
+                    aliased.Add(b);
                 }
                 else
                 {
@@ -787,16 +787,16 @@ namespace Fossil
             if (code.Count > 0)
                 result.Add(code[code.Count - 1]);
 
-            while (cheat)
+            while (changed)
             {
-                cheat = false;
+                changed = false;
 
-                for (int i = 0; i < ali.Count; i++)
+                for (int i = 0; i < aliased.Count; i++)
                 {
-                    if (aliases.ContainsKey(ali[i]) && aliases.ContainsKey(aliases[ali[i]]))
+                    if (aliases.ContainsKey(aliased[i]) && aliases.ContainsKey(aliases[aliased[i]]))
                     {
-                        aliases[ali[i]] = aliases[aliases[ali[i]]];
-                        cheat = true;
+                        aliases[aliased[i]] = aliases[aliases[aliased[i]]];
+                        changed = true;
                     }
                 }
             }
@@ -858,59 +858,59 @@ namespace Fossil
             {
                 if (t == code[i].GetType())
                 {
-                    FossilEmit c2 = (FossilEmit)code[i];
-                    switch (c2.EmitType)
+                    FossilEmit emit = (FossilEmit)code[i];
+                    switch (emit.EmitType)
                     {
                         case EmitType.Byte:
-                            generator.Emit(c2.Code, (byte)c2.Argument);
+                            generator.Emit(emit.Code, (byte)emit.Argument);
                             continue;
                         case EmitType.ConstructorInfo:
-                            generator.Emit(c2.Code, (ConstructorInfo)c2.Argument);
+                            generator.Emit(emit.Code, (ConstructorInfo)emit.Argument);
                             continue;
                         case EmitType.Double:
-                            generator.Emit(c2.Code, (double)c2.Argument);
+                            generator.Emit(emit.Code, (double)emit.Argument);
                             continue;
                         case EmitType.Float:
-                            generator.Emit(c2.Code, (float)c2.Argument);
+                            generator.Emit(emit.Code, (float)emit.Argument);
                             continue;
                         case EmitType.Int:
-                            generator.Emit(c2.Code, (int)c2.Argument);
+                            generator.Emit(emit.Code, (int)emit.Argument);
                             continue;
                         case EmitType.Label:
-                            Label ll = (Label)c2.Argument;
-                            if (!labels.ContainsKey(ll))
-                                labels.Add(ll, generator.DefineLabel());
-                            generator.Emit(c2.Code, labels[ll]);
+                            Label label = (Label)emit.Argument;
+                            if (!labels.ContainsKey(label))
+                                labels.Add(label, generator.DefineLabel());
+                            generator.Emit(emit.Code, labels[label]);
                             continue;
                         case EmitType.Long:
-                            generator.Emit(c2.Code, (long)c2.Argument);
+                            generator.Emit(emit.Code, (long)emit.Argument);
                             continue;
                         case EmitType.MethodInfo:
-                            generator.Emit(c2.Code, (MethodInfo)c2.Argument);
+                            generator.Emit(emit.Code, (MethodInfo)emit.Argument);
                             continue;
                         case EmitType.SByte:
-                            generator.Emit(c2.Code, (sbyte)c2.Argument);
+                            generator.Emit(emit.Code, (sbyte)emit.Argument);
                             continue;   
                         case EmitType.Short:
-                            generator.Emit(c2.Code, (short)c2.Argument);
+                            generator.Emit(emit.Code, (short)emit.Argument);
                             continue;
                         case EmitType.String:
-                            generator.Emit(c2.Code, (String)c2.Argument);
+                            generator.Emit(emit.Code, (String)emit.Argument);
                             continue;
                         case EmitType.Type:
-                            generator.Emit(c2.Code, (Type)c2.Argument);
+                            generator.Emit(emit.Code, (Type)emit.Argument);
                             continue;
                         case EmitType.UInt:
-                            generator.Emit(c2.Code, (long)((uint)c2.Argument));
+                            generator.Emit(emit.Code, (long)((uint)emit.Argument));
                             continue;
                         case EmitType.ULong:
-                            generator.Emit(c2.Code, (float)((ulong)c2.Argument));
+                            generator.Emit(emit.Code, (float)((ulong)emit.Argument));
                             continue;
                         case EmitType.UShort:
-                            generator.Emit(c2.Code, (short)((ushort)c2.Argument));
+                            generator.Emit(emit.Code, (short)((ushort)emit.Argument));
                             continue;
                         case EmitType.Void:
-                            generator.Emit(c2.Code);
+                            generator.Emit(emit.Code);
                             continue;
                         default:    
                             continue;
@@ -918,18 +918,18 @@ namespace Fossil
                 }
                 else if (l == code[i].GetType())
                 {
-                    FossilMarkLabel coo = (FossilMarkLabel)code[i];
-                    if (!labels.ContainsKey(coo.Label))  
-                        labels.Add(coo.Label, generator.DefineLabel());
-                    generator.MarkLabel(labels[coo.Label]);
+                    FossilMarkLabel mark = (FossilMarkLabel)code[i];
+                    if (!labels.ContainsKey(mark.Label))  
+                        labels.Add(mark.Label, generator.DefineLabel());
+                    generator.MarkLabel(labels[mark.Label]);
                 }
                 else if (c == code[i].GetType())
                 {
-                    FossilEmitCall eeee = (FossilEmitCall)code[i];
-                    if (eeee.EmitType == EmitType.ConstructorInfo)
-                        generator.Emit(eeee.Code, (ConstructorInfo)eeee.Argument);
-                    else if (eeee.EmitType == EmitType.MethodInfo)
-                        generator.EmitCall(eeee.Code, (MethodInfo)eeee.Argument, eeee.Params);
+                    FossilEmitCall call = (FossilEmitCall)code[i];
+                    if (call.EmitType == EmitType.ConstructorInfo)
+                        generator.Emit(call.Code, (ConstructorInfo)call.Argument);
+                    else if (call.EmitType == EmitType.MethodInfo)
+                        generator.EmitCall(call.Code, (MethodInfo)call.Argument, call.Params);
                 }
             }        
         }        
