@@ -44,9 +44,7 @@ namespace RamCompiler.Compiler
 			
 			Emitter.Generate();
 
-			var action = (Action<IProgram>)method.CreateDelegate(typeof(Action<IProgram>));
-			
-			return action;
+			return (Action<IProgram>)method.CreateDelegate(typeof(Action<IProgram>));
 		}
 			
 		private void TranslateStatement(Statement stat)
@@ -200,12 +198,12 @@ namespace RamCompiler.Compiler
 						{
 							int target = (int)statement.Argument;
 
-							Action idx = () =>
+							Action val = () =>
 							{
 								LoadRegister(0);
 							};
 
-							StoreRegister(target, idx);
+							StoreRegister(target, val);
 							break;
 						}
 					case OperationMode.Indirect:
@@ -245,28 +243,28 @@ namespace RamCompiler.Compiler
 						{
 							const int target = 0;
 
-							Action method = () =>
+							Action load = () =>
 							{
-								Action idx2 = () =>
+								Action idx = () =>
 								{
 									LoadRegister((int)statement.Argument);
 									Emitter.Cast(typeof(BigInteger), typeof(int));
 								};
-								LoadRegister(idx2);
+								LoadRegister(idx);
 							};
 
-							StoreRegister(target, method);
+							StoreRegister(target, load);
 							break;
 						}
 					case OperationMode.Register:
 						{
 							const int target = 0;
-							Action idx2 = () =>
+							Action load = () =>
 							{
 								LoadRegister((int)statement.Argument);
 							};
 
-							StoreRegister(target, idx2);
+							StoreRegister(target, load);
 							break;
 						}
 				}
@@ -344,13 +342,13 @@ namespace RamCompiler.Compiler
 			}
 		}
 
-		private void LoadConstant(BigInteger konst)
+		private void LoadConstant(BigInteger constant)
 		{
-			int index = Constants.IndexOf(konst);
+			int index = Constants.IndexOf(constant);
 			if (index == -1)
 			{
 				index = Constants.Count;
-				Constants.Add(konst);
+				Constants.Add(constant);
 			}
 
 			Emitter.LoadLocal(1);
