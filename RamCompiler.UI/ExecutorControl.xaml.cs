@@ -35,12 +35,12 @@ namespace RamCompiler.UI
                 var statements = parser.Parse();
                 var compiler = new Compiler.ILCompiler(statements);
                 var action = compiler.Compile();
-                var thread = new Action(() => action(new InternalProgram(this)));
-                thread.BeginInvoke(result =>
+                var run = new Action(() => action(new InternalProgram(this)));
+                run.BeginInvoke(result =>
                 {
                     try
                     {
-                        thread.EndInvoke(result);
+                        run.EndInvoke(result);
                     }
                     catch (Exception ex)
                     {
